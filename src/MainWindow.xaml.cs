@@ -1069,7 +1069,7 @@ public partial class MainWindow : Window
     {
         while (source is not null)
         {
-            if (source is Button or TextBox or PasswordBox or System.Windows.Controls.Primitives.ScrollBar) return true;
+            if (source is Button or TextBox or System.Windows.Controls.PasswordBox or System.Windows.Controls.Primitives.ScrollBar) return true;
             source = VisualTreeHelper.GetParent(source);
         }
 

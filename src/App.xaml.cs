@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PridaLor;
+
+public partial class App : Application
+{
+}
