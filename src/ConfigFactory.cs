@@ -68,6 +68,6 @@ public static class ConfigFactory
 				clash_api = new { external_controller = endpoint, secret },
 			},
 		};
-		return JsonSerializer.Serialize(config, new JsonSerializerOptions { WriteIndented = true });
+		return JsonSerializer.Serialize(config);
 	}
 }
