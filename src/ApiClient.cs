@@ -56,8 +56,8 @@ public sealed class OrbitApi
             request.Content = JsonContent.Create(body, body.GetType());
         }
 
-        // Network failures and timeouts are not wrapped: the five-minute check tells them apart
-        // from a refusal and keeps a working tunnel up through them.
+        // Network failures and timeouts are not wrapped: the five-minute check keeps a working
+        // tunnel up through them.
         using var response = await http.SendAsync(request);
         if (!response.IsSuccessStatusCode)
         {
@@ -87,14 +87,18 @@ public sealed class OrbitApi
     private sealed record ErrorBody([property: JsonPropertyName("error")] string? Error);
 }
 
-public sealed class OrbitApiException : Exception
+/// <summary>
+/// A refusal is an HTTP failure too, so the five-minute check keeps the tunnel up through an error
+/// status, as through an outage, and only a refused sign-in ends it.
+/// </summary>
+public sealed class OrbitApiException : HttpRequestException
 {
     /// <summary>
     /// The status code is kept alongside the message so callers can branch on it without parsing
     /// text.
     /// </summary>
-    public OrbitApiException(System.Net.HttpStatusCode statusCode, string message) : base(message) { StatusCode = statusCode; }
-    public System.Net.HttpStatusCode StatusCode { get; }
+    public OrbitApiException(System.Net.HttpStatusCode statusCode, string message) : base(message, null, statusCode) { StatusCode = statusCode; }
+    public new System.Net.HttpStatusCode StatusCode { get; }
     /// <summary>
     /// Both 401 and 403 count as a refused sign-in, so a forbidden response is handled the same as
     /// an unauthorized one.

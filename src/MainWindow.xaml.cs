@@ -157,7 +157,8 @@ public partial class MainWindow : Window
     {
         var username = UsernameBox.Text.Trim();
         var password = PasswordBox.Password;
-        if (username.Length == 0 || password.Length == 0) return;
+        // The button is disabled while a sign-in runs, so Enter cannot start a second one.
+        if (username.Length == 0 || password.Length == 0 || !LoginButton.IsEnabled) return;
         LoginButton.IsEnabled = false;
         LoginButton.Content = "Signing in…";
         LoginErrorText.Text = "";
@@ -232,7 +233,7 @@ public partial class MainWindow : Window
         // PaidUntil is read as Unix seconds and shown in the local time zone.
         AccountExpiryText.Text = DateTimeOffset.FromUnixTimeSeconds(value.PaidUntil).LocalDateTime.ToString("d MMM yyyy");
         DeviceNameText.Text = Environment.MachineName;
-        LocationHelpText.Text = value.ServerSelectionEnabled && value.PlanCode == "priority"
+        LocationHelpText.Text = value.ServerSelectionEnabled && value.PlanCode.Equals("priority", StringComparison.OrdinalIgnoreCase)
             ? "Auto is recommended, or choose a preferred region. Disabled exits are excluded and healthy routes rank first."
             : "Auto balances route quality and fleet health. Location priority is not enabled for this account.";
         RebuildLocations();
@@ -253,11 +254,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        // A newer attempt replaces any older one. The older attempt still holds its own source and
-        // sees the cancel at its next check.
+        // A newer attempt replaces any older one. The older attempt still holds its own token, which
+        // stays readable after its source is disposed, and sees the cancel at its next check.
         connectCts?.Cancel();
         connectCts?.Dispose();
         var cts = new CancellationTokenSource();
+        var token = cts.Token;
         connectCts = cts;
         SetState(ConnState.Connecting);
         ErrorText.Text = "";
@@ -267,18 +269,18 @@ public partial class MainWindow : Window
             var refreshed = await api.RefreshAsync(session.Username, session.AccessToken, true);
             // The account refresh may finish after the user disconnected or signed out. Checking
             // here keeps a stale result from being applied.
-            cts.Token.ThrowIfCancellationRequested();
+            token.ThrowIfCancellationRequested();
             SetSession(refreshed);
             Exception? lastError = null;
             foreach (var candidate in ConnectionCandidates(refreshed))
             {
-                cts.Token.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
                 HomeLocationText.Text = "Trying " + LocationName(candidate);
                 try
                 {
-                    await engine.StartAsync(candidate, cts.Token);
-                    await engine.VerifyRouteAsync(cts.Token);
-                    cts.Token.ThrowIfCancellationRequested();
+                    await engine.StartAsync(candidate, token);
+                    await engine.VerifyRouteAsync(token);
+                    token.ThrowIfCancellationRequested();
                     // The refreshed session's Selected is replaced with the candidate that
                     // actually passed, so the UI and later refreshes show the real exit.
                     var activeSession = refreshed with { Selected = candidate };
@@ -303,8 +305,11 @@ public partial class MainWindow : Window
             // inner exception.
             throw new InvalidOperationException("None of the available locations completed a secure connection check.", lastError);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
+            // A newer attempt that replaced this one owns the engine and the state now. A timeout
+            // is no cancel and is reported below.
+            if (!ReferenceEquals(connectCts, cts)) return;
             engine.Stop();
             // When DisconnectAsync cancelled this attempt, the state is already Disconnecting and
             // that method finishes the change. Setting it here would cut its animation short.
@@ -318,6 +323,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // A failed refresh of a replaced attempt leaves the newer one alone as well.
+            if (!ReferenceEquals(connectCts, cts)) return;
             engine.Stop();
             ErrorText.Text = "Could not connect: " + ex.Message;
             SetState(ConnState.Disconnected);
@@ -357,8 +364,8 @@ public partial class MainWindow : Window
         {
             var refreshed = await api.RefreshAsync(session.Username, session.AccessToken, false);
             // If the connection dropped while the request ran, the result is discarded rather than
-            // overwriting the disconnected view.
-            if (state == ConnState.Connected) SetSession(refreshed);
+            // overwriting the disconnected view. The exit in use stays the one shown.
+            if (state == ConnState.Connected) SetSession(refreshed with { Selected = session.Selected });
         }
         catch (OrbitApiException ex) when (ex.IsUnauthorized)
         {
@@ -528,10 +535,11 @@ public partial class MainWindow : Window
         {
             engine.Stop();
             // The state is set directly instead of through SetState. The home page is being
-            // hidden, so only the running animations are stopped.
+            // hidden, so only the running animations are stopped and the tray text is reset.
             state = ConnState.Disconnected;
             StartPulse(false);
             SetMeshVisible(false);
+            UpdateTrayText("OrbitVPN — Disconnected");
         }
 
         session = null;
@@ -605,7 +613,7 @@ public partial class MainWindow : Window
         LocationsList.Children.Add(CreateLocationRow(
             "Auto", "Recommended", "Balances health and route quality", "auto", selectedAuto, true));
 
-        var canPrefer = session.PlanCode == "priority" && session.ServerSelectionEnabled;
+        var canPrefer = session.PlanCode.Equals("priority", StringComparison.OrdinalIgnoreCase) && session.ServerSelectionEnabled;
         // One row per region, grouped case-insensitively. The first node in each group supplies
         // the name, quality and Id tag.
         foreach (var node in session.Nodes.GroupBy(item => item.Region, StringComparer.OrdinalIgnoreCase).Select(group => group.First()))

@@ -106,28 +106,40 @@ public sealed class Engine
 			processJob = null;
 			http?.Dispose();
 			http = null;
-			try { eng.Dispose(); }
-			catch { /* best-effort cleanup */ }
+			// An engine that exits during startup is still read and disposed by the polling loop.
+			if (ready)
+			{
+				try { eng.Dispose(); }
+				catch { /* best-effort cleanup */ }
+			}
 			// Only an engine that had become ready raises UnexpectedExit.
 			if (ready) UnexpectedExit?.Invoke();
 			ready = false;
 		};
 
-		// Drain stdout/stderr so the pipe never fills up and blocks the process.
+		// Drain stdout/stderr so the pipe never fills up and blocks the process. The two streams
+		// arrive on different threads, so the appends take turns.
 		var log = new StringBuilder();
-		started.OutputDataReceived += (_, e) => { if (e.Data != null) log.AppendLine(e.Data); };
-		started.ErrorDataReceived += (_, e) => { if (e.Data != null) log.AppendLine(e.Data); };
+		started.OutputDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+		started.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
 		started.BeginOutputReadLine();
 		started.BeginErrorReadLine();
 
 		// Poll the Clash API until it answers (cheapest readiness signal available).
 		for (int i = 0; i < 40; i++)
 		{
+			// A cancelled start stops its own unready engine, so neither the process nor the config
+			// file holding the secret outlives it. An engine started since then is left alone.
+			if (cancellationToken.IsCancellationRequested && ReferenceEquals(proc, started)) Stop();
 			cancellationToken.ThrowIfCancellationRequested();
 			if (started.HasExited)
 			{
+				// The parameterless wait also lets the output handlers finish, so the log is whole.
+				started.WaitForExit();
 				try { File.WriteAllText(EngineLog, log.ToString()); } catch { /* best-effort diagnostic */ }
-				throw new Exception(FirstErrorLine(log.ToString()) ?? $"engine exited with code {started.ExitCode}");
+				int exitCode = started.ExitCode;
+				started.Dispose();
+				throw new Exception(FirstErrorLine(log.ToString()) ?? $"engine exited with code {exitCode}");
 			}
 			try
 			{
@@ -145,7 +157,8 @@ public sealed class Engine
 				}
 			}
 			catch { /* not up yet */ }
-			await Task.Delay(250, cancellationToken);
+			// A cancel ends the wait early without throwing, so the check at the top stops the engine.
+			await Task.WhenAny(Task.Delay(250, cancellationToken));
 		}
 
 		// Stop the unready engine so a failed start leaves nothing running.
@@ -383,12 +396,19 @@ public sealed class Engine
 			{
 				// MainModule can throw for processes of other users; the catch skips those.
 				var path = p.MainModule?.FileName;
+				// Kill only asks for the exit, so a bounded wait follows until the executable is released.
 				if (path != null && path.StartsWith(EngineDir, StringComparison.OrdinalIgnoreCase))
+				{
 					p.Kill(entireProcessTree: true);
+					p.WaitForExit(2000);
+				}
 				else if (path != null &&
 					path.StartsWith(LegacyEngineDir, StringComparison.OrdinalIgnoreCase))
+				{
 					// Also stop a copy started from the older per-user engine directory.
 					p.Kill(entireProcessTree: true);
+					p.WaitForExit(2000);
+				}
 			}
 			catch { /* already exited / access denied — ignore */ }
 			finally { p.Dispose(); }

@@ -88,6 +88,8 @@ public class OrbitApiTests : IAsyncLifetime
         var missing = await Assert.ThrowsAsync<OrbitApiException>(() => api.SetPreferenceAsync("priya", token, "nowhere"));
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         Assert.False(missing.IsUnauthorized);
+        // The five-minute check keeps the tunnel up through it, as through an outage.
+        Assert.IsAssignableFrom<HttpRequestException>(missing);
         Assert.Equal("That location is not available.", missing.Message);
     }
 
