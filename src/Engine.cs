@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -30,7 +29,7 @@ public sealed class Engine
 	private HttpClient? http;
 	private System.Diagnostics.Process? proc;
 	private ProcessJob? processJob;
-	private System.Threading.CancellationTokenSource? trafficCts;
+	private CancellationTokenSource? trafficCts;
 	private volatile bool ready;
 
 	/// <summary>(upBytesPerSec, downBytesPerSec) — fired from a background thread.</summary>
@@ -92,12 +91,11 @@ public sealed class Engine
 		// Cleared before the Exited handler is attached, so an exit during startup is reported
 		// only through the exception from the polling loop.
 		ready = false;
-		var eng = started;
 		started.EnableRaisingEvents = true;
 		started.Exited += (_, _) =>
 		{
 			// A superseded process can exit after another one has been attached.
-			if (!ReferenceEquals(proc, eng)) return;
+			if (!ReferenceEquals(proc, started)) return;
 			proc = null;
 			trafficCts?.Cancel();
 			trafficCts = null;
@@ -109,7 +107,7 @@ public sealed class Engine
 			// An engine that exits during startup is still read and disposed by the polling loop.
 			if (ready)
 			{
-				try { eng.Dispose(); }
+				try { started.Dispose(); }
 				catch { /* best-effort cleanup */ }
 			}
 			// Only an engine that had become ready raises UnexpectedExit.
@@ -232,7 +230,7 @@ public sealed class Engine
 		{
 			var client = http;
 			if (client == null) return null;
-			string? text = await client.GetStringAsync("/proxies/AUTO");
+			string text = await client.GetStringAsync("/proxies/AUTO");
 			return System.Text.Json.Nodes.JsonNode.Parse(text)?["now"]?.GetValue<string>();
 		}
 		catch
