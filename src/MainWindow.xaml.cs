@@ -1,6 +1,4 @@
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -283,8 +281,7 @@ public partial class MainWindow : Window
                     token.ThrowIfCancellationRequested();
                     // The refreshed session's Selected is replaced with the candidate that
                     // actually passed, so the UI and later refreshes show the real exit.
-                    var activeSession = refreshed with { Selected = candidate };
-                    SetSession(activeSession);
+                    SetSession(refreshed with { Selected = candidate });
                     connectedAt = DateTime.Now;
                     SetState(ConnState.Connected);
                     return;
