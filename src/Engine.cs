@@ -104,14 +104,14 @@ public sealed class Engine
 			processJob = null;
 			http?.Dispose();
 			http = null;
-			// An engine that exits during startup is still read and disposed by the polling loop.
+			// Only an engine that had become ready raises UnexpectedExit. An engine that exits during
+			// startup is still read and disposed by the polling loop.
 			if (ready)
 			{
 				try { started.Dispose(); }
 				catch { /* best-effort cleanup */ }
+				UnexpectedExit?.Invoke();
 			}
-			// Only an engine that had become ready raises UnexpectedExit.
-			if (ready) UnexpectedExit?.Invoke();
 			ready = false;
 		};
 
